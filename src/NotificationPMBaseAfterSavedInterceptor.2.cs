@@ -1,7 +1,7 @@
 using GALREVAN.Dictionary.SystemParameters.Business;
 using GALREVAN.NotificationService.Client;
 using GALREVAN.ProjectManagement.Entities;
-using GALREVAN.Framework.ApiUtils.Authentication;
+using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Common;
 using System;
 using System.Collections.Generic;
@@ -30,22 +30,22 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
         /// </summary>
         protected virtual async System.Threading.Tasks.Task Intercept(
             Guid applicationId,
-            PMBaseEntity oldEntity,
-            PMBaseEntity newEntity,
+            PmBaseEntity oldEntity,
+            PmBaseEntity newEntity,
             RequestUser user
         )
         {
             string module = string.Empty;
-            if (newEntity is PMProject)
+            if (newEntity is PmProject)
             {
                 module = "project";
             }
-            else if (newEntity is PMTask)
+            else if (newEntity is PmTask)
             {
                 module = "task";
             }
 
-            // Any type other than PMProject gets the task wording. If neither type matches, module
+            // Any type other than PmProject gets the task wording. If neither type matches, module
             // stays empty and the lookup keys become "assign--for-...".
             var moduleTitle = module == "project" ? "dự án" : "công việc";
             // A single builder is shared by all four roles, so each role clears it before writing
@@ -181,7 +181,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
         /// Builds one notification for every receiver in a role. It carries the item's Id, Code and
         /// module, and the finished message as Title.
         /// </summary>
-        private NotificationService.Models.NotificationsRequestModel CreateNotificationRequestModel(Guid applicationId, PMBaseEntity newEntity, IEnumerable<string> recievers, string module, string title)
+        private NotificationService.Models.NotificationsRequestModel CreateNotificationRequestModel(Guid applicationId, PmBaseEntity newEntity, IEnumerable<string> recievers, string module, string title)
         {
             var notificModel = new NotificationService.Models.NotificationsRequestModel()
             {
@@ -211,7 +211,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
             StringBuilder sb,
                 Dictionary.Entities.SysParam pattern,
             string module,
-            PMBaseEntity entity,
+            PmBaseEntity entity,
             RequestUser user
         )
         {
