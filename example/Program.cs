@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
-using Hangfire;
-using Hangfire.InMemory;
 using Newtonsoft.Json;
 using GALREVAN.Dictionary.Entities;
 using GALREVAN.Dictionary.SystemParameters.Business;
@@ -40,17 +38,13 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins.Example
             }
 
             var client = new NotificationClient();
-            var storage = new InMemoryStorage();
-            JobStorage.Current = storage;
-            GlobalConfiguration.Configuration.UseSerializerSettings(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
-            var options = new BackgroundJobServerOptions { Activator = new InterceptorJobActivator(client, sysParams, roles), WorkerCount = 1 };
-            using (new BackgroundJobServer(options, storage))
-            {
-                ITaskAfterSavedInterceptor taskSaved = new NotificationTaskAfterSavedInterceptor(client, sysParams, roles);
-                IProjectAfterSavedInterceptor projectSaved = new NotificationProjectAfterSavedInterceptor(client, sysParams, roles);
-                ITaskAfterDeletedInterceptor taskDeleted = new NotificationTaskAfterDeleteInterceptor();
-                IProjectAfterDeleteInterceptor projectDeleted = new NotificationProjectAfterDeleteInterceptor();
+            ITaskAfterSavedInterceptor taskSaved = new NotificationTaskAfterSavedInterceptor(client, sysParams, roles);
+            IProjectAfterSavedInterceptor projectSaved = new NotificationProjectAfterSavedInterceptor(client, sysParams, roles);
+            ITaskAfterDeletedInterceptor taskDeleted = new NotificationTaskAfterDeleteInterceptor();
+            IProjectAfterDeleteInterceptor projectDeleted = new NotificationProjectAfterDeleteInterceptor();
 
+            await HangfireHost.RunAsync(new InterceptorJobActivator(client, sysParams, roles), async () =>
+            {
                 foreach (var save in file.TaskSaves)
                 {
                     await taskSaved.Intercept(file.ApplicationId, save.Old, save.New, file.Actor);
@@ -70,13 +64,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins.Example
                 {
                     await projectDeleted.Intercept(file.ApplicationId, project, file.Actor);
                 }
-
-                var monitoring = storage.GetMonitoringApi();
-                while (monitoring.GetStatistics() is var stats && stats.Enqueued + stats.Processing > 0)
-                {
-                    await Task.Delay(50);
-                }
-            }
+            });
         }
     }
 

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading.Tasks;
-using Hangfire;
-using Hangfire.InMemory;
 using Newtonsoft.Json;
 using GALREVAN.Dictionary.Entities;
 using GALREVAN.Dictionary.SystemParameters.Business;
@@ -157,21 +155,9 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins.Tests
             return new NotificationPmBaseAfterSavedInterceptor(_client, _sysParams, _roles).InterceptJob(App, oldEntity, newEntity, Actor);
         }
 
-        private async Task RunThroughHangfire(Func<Task> save)
+        private Task RunThroughHangfire(Func<Task> save)
         {
-            GlobalConfiguration.Configuration.UseSerializerSettings(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Objects });
-            var storage = new InMemoryStorage();
-            JobStorage.Current = storage;
-            await save();
-            var options = new BackgroundJobServerOptions { Activator = new InterceptorJobActivator(_client, _sysParams, _roles) };
-            using (new BackgroundJobServer(options, storage))
-            {
-                var monitoring = storage.GetMonitoringApi();
-                for (var i = 0; i < 200 && monitoring.GetStatistics() is var stats && stats.Enqueued + stats.Processing > 0; i++)
-                {
-                    await Task.Delay(50);
-                }
-            }
+            return HangfireHost.RunAsync(new InterceptorJobActivator(_client, _sysParams, _roles), save);
         }
 
         private class RecordingClient : INotificationClient
