@@ -87,7 +87,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
                     }
                     catch(Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message);
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
@@ -115,7 +115,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
                     }
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message);
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
@@ -143,7 +143,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
                     }
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message);
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
@@ -171,7 +171,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
                     }
                     catch (Exception ex)
                     {
-                        System.Console.WriteLine(ex.Message);
+                        Console.WriteLine(ex.Message);
                     }
                 }
             }
@@ -198,7 +198,7 @@ namespace GALREVAN.ProjectManagement.NotificationPlugins
                 // sent that way.
                 if (notificModel.Receivers == null)
                 {
-                    notificModel.Receivers = new System.Collections.Generic.List<Guid>();
+                    notificModel.Receivers = new List<Guid>();
                 }
 
                 notificModel.Receivers.Add(Guid.Parse(receiver));
